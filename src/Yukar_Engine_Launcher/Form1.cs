@@ -23,7 +23,7 @@ namespace Yukar_Engine_Launcher
         /// Packs whose header version is above this are rejected.
         /// </summary>
         ushort maxDataVersionNo = 1;//サポートしてる最大のデータフォーマットバージョン
-        private const string dataPackFileName = "data\\data.rbpack";
+        private const string dataPackFileName = "data/data.rbpack";
         private const string tmpFileName = "unpack";
         private const string tmpZipFileName = "unpack.zip";
 
