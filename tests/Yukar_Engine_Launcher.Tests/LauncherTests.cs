@@ -154,6 +154,19 @@ namespace Yukar_Engine_Launcher.Tests
         }
 
         [Fact]
+        public void SteamProtectedPackIsRefusedWithoutSteam()
+        {
+            // The Steamworks.NET stand-in lies beside the launcher; the game folder has no
+            // steam_api.dll.
+            Pack(new Dictionary<string, byte[]> { { "readme.txt", Encoding.UTF8.GetBytes("hello") } }, true);
+
+            string error = Run();
+
+            Assert.Contains("CORRECT_API_HASH", error);
+            Assert.Empty(Extracted());
+        }
+
+        [Fact]
         public void EntriesLeavingTheTargetFolderAreNotWritten()
         {
             Pack(new Dictionary<string, byte[]>

@@ -86,6 +86,8 @@ namespace Yukar.Tool
 
         public static void failedLog(String targetName, byte[] correct)
         {
+            // One line to standard error: the failed check and the hash it got, as hex.
+            Console.Error.WriteLine("Steam check failed: " + targetName + " " + BitConverter.ToString(correct).Replace("-", ""));
         }
     }
 }
