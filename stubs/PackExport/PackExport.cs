@@ -14,7 +14,7 @@ public static class PackExport
 {
     static void Main(string[] args)
     {
-        string folder = Path.GetFullPath(args[0]);
+        string folder = Path.GetFullPath(args[0]).TrimEnd('/', '\\');
         var files = Directory.GetFiles(folder, "*", SearchOption.AllDirectories).Select(path =>
             new KeyValuePair<string, byte[]>(path.Substring(folder.Length + 1).Replace('\\', '/'), File.ReadAllBytes(path)));
         Pack(files, args[1], args[2], int.Parse(args[3]), args.Length > 4 && args[4] == "steam");
@@ -88,7 +88,6 @@ public static class PackExport
                 bw.Write(digest);
             }
             bw.Write((long)zipData.Length);
-            bw.Flush();
             bw.Write(Scramble(zipData.Skip(8).ToArray(), bw.BaseStream.Position));
         }
     }
