@@ -23,6 +23,7 @@ namespace Yukar_Engine_Launcher.Tests
         private string PlayerLog => Path.Combine(Game, "data", "player.log");
 
         private static readonly byte[] binary = Enumerable.Range(0, 256).Select(i => (byte)i).ToArray();
+        private static readonly Dictionary<string, byte[]> readmeOnly = new Dictionary<string, byte[]> { { "readme.txt", Encoding.UTF8.GetBytes("hello") } };
 
         public LauncherTests()
         {
@@ -103,7 +104,7 @@ namespace Yukar_Engine_Launcher.Tests
         [Fact]
         public void DebugShowsTheCommandLineInsteadOfStartingThePlayer()
         {
-            Pack(new Dictionary<string, byte[]> { { "readme.txt", Encoding.UTF8.GetBytes("hello") } });
+            Pack(readmeOnly);
 
             var launcher = Start("/debug");
             var search = Process.Start(new ProcessStartInfo("xdotool", "search --sync --onlyvisible --name ^OK$") { UseShellExecute = false, RedirectStandardOutput = true });
@@ -137,7 +138,7 @@ namespace Yukar_Engine_Launcher.Tests
         {
             if (fault != "no pack")
             {
-                Pack(new Dictionary<string, byte[]> { { "readme.txt", Encoding.UTF8.GetBytes("hello") } });
+                Pack(readmeOnly);
                 byte[] pack = File.ReadAllBytes(PackPath);
                 // Magic at 0, version at 6 and 7, the name's length at 16, then the name, the app
                 // id, the digest's length and the digest.
@@ -158,7 +159,7 @@ namespace Yukar_Engine_Launcher.Tests
         {
             // The Steamworks.NET stand-in lies beside the launcher; the game folder has no
             // steam_api.dll.
-            Pack(new Dictionary<string, byte[]> { { "readme.txt", Encoding.UTF8.GetBytes("hello") } }, true);
+            Pack(readmeOnly, true);
 
             string error = Run();
 
