@@ -238,7 +238,7 @@ namespace Yukar_Engine_Launcher
             // never collide.
             bool isFile = inReadStream.Length > 1024 * 1024 * 1024; // 1GB超えてたらファイルに出力
 
-            if (isFile) { stream = File.OpenWrite(tmpPath + "\\" + tmpFileName); }
+            if (isFile) { stream = File.Create(Path.Combine(tmpPath, tmpFileName)); }
             else { stream = new MemoryStream(); }
 
             // The counter is the byte's offset in the original pack, which keeps the table index
@@ -263,7 +263,7 @@ namespace Yukar_Engine_Launcher
             }
 
             // Reopened for reading, so the returned stream always starts at position 0.
-            if (isFile) { stream.Dispose(); stream = File.OpenRead(tmpPath + "\\" + tmpFileName); }
+            if (isFile) { stream.Dispose(); stream = File.OpenRead(Path.Combine(tmpPath, tmpFileName)); }
             else { stream.Seek(0, SeekOrigin.Begin); }
 
             return stream;
@@ -387,7 +387,7 @@ namespace Yukar_Engine_Launcher
                 // The first 8 zip bytes are not stored in the pack but rebuilt here, so only
                 // lPackSize - 8 bytes are read.
                 ms.Write(new byte[] { 0x50, 0x4b, 0x03, 0x04, 0x14, 0x0, 0x0, 0x0 }, 0, HEADER_SIZE); // 圧縮ファイルのマジックナンバー、破損しないように残しておく
-                for (int i = 0; i < lPackSize - HEADER_SIZE; i++)
+                for (long i = 0; i < lPackSize - HEADER_SIZE; i++)
                 {
                     ms.WriteByte(br.ReadByte());
                 }
@@ -397,10 +397,11 @@ namespace Yukar_Engine_Launcher
                 // Overwrites the scrambled bytes in place with the unscrambled ones; both runs
                 // have the same length.
                 ms.Seek(HEADER_SIZE, SeekOrigin.Begin);
-                for (int i = 0; i < RTPackData.Length; i++)
+                for (long i = 0; i < RTPackData.Length; i++)
                 {
                     ms.WriteByte((byte)RTPackData.ReadByte());
                 }
+                RTPackData.Dispose();
 
                 // Returns the zip at position 0, reopened read-only when it is file-backed.
                 if (isFile) { ms.Dispose(); ms = File.OpenRead(Path.Combine(tmpPath, tmpZipFileName)); }
