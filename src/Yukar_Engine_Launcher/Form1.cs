@@ -129,7 +129,6 @@ namespace Yukar_Engine_Launcher
                             if (!isDirectory)
                             {
                                 entry.ExtractToFile(entryPath);
-                                var sFileName = Path.GetFileName(entryPath);
                                 // Only these extensions are stored scrambled; other files stay as
                                 // extracted.
                                 if (IsDefaultCheckFile(entryPath))
@@ -200,8 +199,6 @@ namespace Yukar_Engine_Launcher
             const int magic = 7; //7倍シャッフル！
             // The table lives in the field, so it is built once per form and shared by every
             // unscramble call.
-            byte[] aCodes = this.aCodes;
-
             // Once filled, the table is a permutation of 0 to 15. Its first two entries can
             // therefore both be zero only before the first build.
             if ((aCodes[0] + aCodes[1]) == 0)
@@ -309,7 +306,6 @@ namespace Yukar_Engine_Launcher
 
             var magic = new byte[] { (byte)'B', (byte)'K', (byte)'N', (byte)'P', (byte)'A', (byte)'K' };
             byte[] data;
-            byte[] aCodes = getCodes();
 
             // Header layout: 6-byte magic, big-endian 2-byte version, 8 reserved bytes,
             // length-prefixed UTF-8 game name, Int32 app id, length-prefixed digest, Int64 pack
