@@ -213,8 +213,7 @@ namespace Yukar_Engine_Launcher
                 {
                     // Swaps position n with (n*7+1)%16; e.g. n=1 swaps with 8 and n=2 with 15. The
                     // order of swaps must match the packer.
-                    int n2 = n * magic;
-                    n2 = ++n2 % LENGTH_CODES;
+                    int n2 = (n * magic + 1) % LENGTH_CODES;
                     byte bTmp = aCodes[n];
                     aCodes[n] = aCodes[n2];
                     aCodes[n2] = bTmp;
