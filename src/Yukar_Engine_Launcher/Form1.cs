@@ -162,15 +162,15 @@ namespace Yukar_Engine_Launcher
             return full.StartsWith(baseFull, StringComparison.OrdinalIgnoreCase);
         }
 
-        private void SaveToFile(string path, Stream memoryStream)
+        private void SaveToFile(string path, Stream stream)
         {
             using (var fs = File.OpenWrite(path))
             {
                 // Rewinds so the whole stream is written whatever its current position.
-                memoryStream.Seek(0, SeekOrigin.Begin);
-                var buf = new byte[memoryStream.Length];
-                memoryStream.Read(buf, 0, (int)memoryStream.Length);
-                fs.Write(buf, 0, (int)memoryStream.Length);
+                stream.Seek(0, SeekOrigin.Begin);
+                var buf = new byte[stream.Length];
+                stream.Read(buf, 0, (int)stream.Length);
+                fs.Write(buf, 0, (int)stream.Length);
             }
         }
 
